@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 
 using Script = System.Script;
@@ -12,6 +13,7 @@ using Support.Classes;
 using PnxDollops;
 using ThemeChain;
 using Awaiter;
+using Uri = Support.Uri;
 
 namespace WelteTix
 {

@@ -4,7 +4,6 @@ using jQueryApi;
 
 using Support.Classes;
 using PnxDollops;
-using PnxWidgets;
 using ThemeChain;
 
 namespace WelteTix

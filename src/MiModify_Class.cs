@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Html;
 using System.Runtime.CompilerServices;
@@ -9,6 +10,7 @@ using Support.Classes;
 using ThemeChain;
 using Awaiter;
 using Script = System.Script;
+using Uri = Support.Uri;
 
 namespace WelteTix
 {
@@ -59,13 +61,13 @@ div.PnxPop.HtmlEdit #CkEdit {
         public int NewFloatMargin = 8;
 
         [AlternateSignature]
-        protected extern void MoveToFront (jQueryObject el);
+        protected void MoveToFront (jQueryObject el) { MoveToFront((jQueryEvent)el); }
 
         [AlternateSignature]
-        protected extern void MoveToBack (jQueryObject el);
+        protected void MoveToBack (jQueryObject el) { MoveToBack((jQueryEvent)el); }
 
         [AlternateSignature]
-        protected extern void DeleteMinion (jQueryObject el);
+        protected void DeleteMinion (jQueryObject el) { DeleteMinion((jQueryEvent)el); }
 
         public static jQueryObject ConvertToMinion(jQueryObject el) {
             jQueryPosition Off = WpUtil.GetPosition(el);
@@ -214,7 +216,7 @@ div.PnxPop.HtmlEdit #CkEdit {
         }
 
         [AlternateSignature]
-        public extern void FlattenToPage (jQueryObject el);
+        public void FlattenToPage (jQueryObject el) { FlattenToPage((jQueryEvent)el); }
 
         #region Modify Functions
         protected void MoveToFront (jQueryEvent e) {

@@ -1,3 +1,5 @@
+using System;
+using System.Collections;
 using System.Collections.Generic;
 
 using System.Html;
@@ -7,6 +9,7 @@ using Support.Classes;
 using PnxDollops;
 using ThemeChain;
 using Awaiter;
+using Uri = Support.Uri;
 
 namespace WelteTix
 {
@@ -146,13 +149,13 @@ namespace WelteTix
 
             foreach (var item in CtxMenuItems) {
                 string[] split    = item.Key.Split("::");
-                string name       = split[1] ?? split[0];
-                string needPropId = VisibleMap[split[0]];
+                string name       = split.Length > 1 ? split[1] : split[0];
+                string needPropId = VisibleMap.ContainsKey(split[0]) ? VisibleMap[split[0]] : null;
                 if (needPropId == null || PropMap[needPropId]) {
                     var joLi = jQuery.FromHtml("<li/>")
                                .AppendTo(_menu)
                                .Html(name);
-                    needPropId = GrayedOptns[split[0]];
+                    needPropId = GrayedOptns.ContainsKey(split[0]) ? GrayedOptns[split[0]] : null;
                     if (needPropId == null || PropMap[needPropId]) joLi.RemoveClass("Inactive").Click(MenuFunc(item.Value));
                     else joLi.AddClass("Inactive");
                 }

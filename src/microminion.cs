@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using jQueryApi;
 using Support;
 using Support.Classes;
@@ -65,13 +67,13 @@ div.BelriniaPop.MicroMinion input[type=text] {
 
         [PreserveCase, PreserveName]
         public static void BackOfficeOn(jQueryEvent e) {
-            if ((bool)Storage.GetLocal("BackOffice") ||
+            if (Storage.GetLocal("BackOffice") is true ||
                 jQuery.Select("div.wpadminbar").Length > 0) {
             }
         }
 
         [PreserveCase, PreserveName, AlternateSignature]
-        public static extern void BackOfficeOn();
+        public static void BackOfficeOn() { BackOfficeOn(null); }
 
         [PreserveCase, PreserveName]
         public static void BackOfficeOff() {
@@ -80,7 +82,7 @@ div.BelriniaPop.MicroMinion input[type=text] {
         }
 
         public static void BackOfficeAt(jQueryObject el) {
-            if ((bool)Storage.GetLocal("BackOffice")) {
+            if (Storage.GetLocal("BackOffice") is true) {
                 Dirt.BackOffice = true;
                 Css.AddStyleOnce(typeof(MicroMinion).FullName, ClassCss);
                 jQuery.Select("*", el).Die("contextmenu.Mxx").Live("contextmenu.Mxx", ShowInfoEv);
@@ -116,7 +118,7 @@ div.BelriniaPop.MicroMinion input[type=text] {
 
             var ot = "";
             ot += "<b>tag: {0}</b> ".Fmt(el[0].TagName);
-            if (!(bool)el.GetDataValue("IsMinion"))
+            if (!(el.GetDataValue("IsMinion") is true))
                 ot += "<button id='MxxMniz'>minionize</button> ";
             ot += "<button id='MxxPos'>{0}</button>".Fmt(StlChange(styles["position"]));
             ot += "<button id='MxxShow'>dict</button> ";
@@ -185,7 +187,7 @@ div.BelriniaPop.MicroMinion input[type=text] {
             jQuery.Select("#MxxDn", pop.Element).Click(e => {
                 jQuery.Select("#MxxDn").Remove();
                 var ad = "";
-                var keys = (List<string>)styles.Keys;
+                var keys = new List<string>(styles.Keys);
                 keys.Sort();
                 ad += "<hr>";
                 foreach (var k in keys) {
@@ -244,10 +246,10 @@ div.BelriniaPop.MicroMinion input[type=text] {
         }
 
         [AlternateSignature]
-        private static extern void ShowInfoEv(jQueryEvent e);
+        private static void ShowInfoEv(jQueryEvent e) { ShowInfoEv(e, null); }
 
         [AlternateSignature]
-        public static extern void ShowInfo(jQueryObject el);
+        public static void ShowInfo(jQueryObject el) { ShowInfo(el, null); }
     }
 
     [Mixin("jQuery.fn")]
@@ -259,7 +261,7 @@ div.BelriniaPop.MicroMinion input[type=text] {
     }
 
     [Imported]
-    public abstract class MicroMinionTarget : jQueryObject {
-        public jQueryObject Microize() { return null; }
+    public class MicroMinionTarget : jQueryObject {
+        public jQueryObject Microize() { return AsCurrent(() => PmExtensions.Microize()); }
     }
 }

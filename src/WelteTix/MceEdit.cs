@@ -1,10 +1,12 @@
 using System;
 using System.Html;
+using System.Runtime.CompilerServices;
 using System.Serialization;
 using jQueryApi;
 using Support;
 using Support.Classes;
 using Awaiter;
+using Uri = Support.Uri;
 
 namespace WelteTix {
     public class MiMceEdit : MiEditor {

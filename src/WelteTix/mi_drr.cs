@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using jQueryApi;
 using Awaiter;
 using Support;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.Html;
 using System.Runtime.CompilerServices;
@@ -14,19 +15,19 @@ public sealed class MiUndoData {
 }
 
 [Imported]
-public abstract class MinionPlugin : jQueryObject {
+public class MinionPlugin : jQueryObject {
 	public const string DotEventKey = ".Mi";
 	public const string UndoKey     = "MiUndo";
 	public const string IsMinionKey = "IsMinion";
 
     [AlternateSignature]
-    public extern jQueryObject UnMinionize();
-    public jQueryObject Minionize(MiManager mim) { return null; }
-    public jQueryObject UnMinionize(MiManager mim) { return null; }
-	public jQueryObject MiUndo() { return null; }
-	public jQueryObject MiUndoSv(Action<jQueryObject> fnUnize) { return null; }
+    public jQueryObject UnMinionize() { return UnMinionize(null); }
+    public jQueryObject Minionize(MiManager mim) { return AsCurrent(() => jQueryMinionExtensions.Minionize(mim)); }
+    public jQueryObject UnMinionize(MiManager mim) { return AsCurrent(() => jQueryMinionExtensions.UnMinionize(mim)); }
+	public jQueryObject MiUndo() { return AsCurrent(() => jQueryMinionExtensions.MiUndo()); }
+	public jQueryObject MiUndoSv(Action<jQueryObject> fnUnize) { return AsCurrent(() => jQueryMinionExtensions.MiUndoSv(fnUnize)); }
 
-	public bool MiUndoChanged() { return false; }
+	public bool MiUndoChanged() { return AsCurrent(() => jQueryMinionExtensions.MiUndoChanged()); }
 }
 [Mixin("jQuery.fn")]
 public static class jQueryMinionExtensions {
@@ -108,7 +109,7 @@ public static class jQueryMinionExtensions {
 		dx.Classes
 			= el.GetAttribute("class") ?? "";
 		dx.Styles
-			= el.GetAttribute("styles") ?? "";
+			= el.GetAttribute("style") ?? "";
 		dx.FnUnize = fnUnize;
 		
 		return dx;

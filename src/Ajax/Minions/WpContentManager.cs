@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Html;
+using System.Runtime.CompilerServices;
 using Support;
 using Support.Classes;
 using jQueryApi;

@@ -1,14 +1,13 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Html;
-using System.Html.Media.Graphics;
 using System.Xml.Schema;
 using System.Xml.XPath;
 using System.Xml.Xsl;
 using Support.Classes;
 using jQueryApi;
 using Support;
-using Script;
 
 namespace WelteTix
 {
@@ -24,7 +23,7 @@ namespace WelteTix
 
         static Grass()
         {
-            NewStuff = (bool)Storage.GetLocal("NewStuff");
+            NewStuff = Storage.GetLocal("NewStuff") is true;
             WelteTixUrl = "/wp-content/plugins/weltetix/";
             Dirt.PluginUrl = WelteTixUrl;
         }
@@ -32,7 +31,7 @@ namespace WelteTix
         public static bool SiteClosed;
         public static void ClosedSign()
         {
-            if ((bool)Storage.GetLocal("NotClosed"))
+            if (Storage.GetLocal("NotClosed") is true)
                 return;
 
             SiteClosed = true;

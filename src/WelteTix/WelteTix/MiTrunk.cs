@@ -1,15 +1,16 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Html;
-using System.Html.Media.Graphics;
 using System.Xml.Schema;
 using System.Xml.XPath;
 using System.Xml.Xsl;
 using Support.Classes;
 using jQueryApi;
 using Support;
-using Script;
+using System.Diagnostics;
+using Uri = Support.Uri;
 
 namespace WelteTix
 {
@@ -358,19 +359,19 @@ namespace WelteTix
         bool _sleep;
 
         [AlternateSignature]
-        protected extern void CursorOnMinion(jQueryObject el);
+        protected void CursorOnMinion(jQueryObject el) { CursorOnMinion((jQueryEvent)el); }
 
         [AlternateSignature]
-        protected extern void CursorOnPlain(jQueryObject el);
+        protected void CursorOnPlain(jQueryObject el) { CursorOnPlain((jQueryEvent)el); }
 
         [AlternateSignature]
-        private extern void CursorRestore(jQueryObject el);
+        private void CursorRestore(jQueryObject el) { CursorRestore((jQueryEvent)el); }
 
         [AlternateSignature]
-        protected extern void CursorSync();
+        protected void CursorSync() { CursorSync(null); }
 
         [AlternateSignature]
-        public extern void CursorOff();
+        public void CursorOff() { CursorOff((jQueryObject)null); }
 
         protected jQueryObject CurrentCursor { get { return (_now ?? (jQueryObject)Script.Literal("jQuery()")).First(); } }
 
@@ -692,9 +693,9 @@ namespace WelteTix
         /// <param name="el"></param>
         public MiCursor DestroyDraggable(jQueryObject el)
         {
-            if ((bool)el.GetDataValue("UiDraggable"))
+            if (el.GetDataValue("UiDraggable") is true)
             {
-                el.Plugin<Jewl>().Draggable((Dictionary)(object)"destroy");
+                el.Plugin<Jewl>().Draggable("destroy");
                 el.RemoveData("UiDraggable");
             }
             DragBase.Destroy(el);

@@ -1,0 +1,6 @@
+namespace ThemeChain {
+    public class ThemeBase {
+        /// <summary>Where the theme's app is served.</summary>
+        public static string AppUri;
+    }
+}
