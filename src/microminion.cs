@@ -68,7 +68,9 @@ div.BelriniaPop.MicroMinion input[type=text] {
         [PreserveCase, PreserveName]
         public static void BackOfficeOn(jQueryEvent e) {
             if (Storage.GetLocal("BackOffice") is true ||
-                jQuery.Select("div.wpadminbar").Length > 0) {
+                jQuery.Select("div#wpadminbar").Length > 0) {
+                Dirt.BackOffice = true;
+                jQuery.Select("*").Die("contextmenu.Mxx").Live("contextmenu.Mxx", ShowInfoEv);
             }
         }
 
@@ -206,7 +208,7 @@ div.BelriniaPop.MicroMinion input[type=text] {
                                         "top", (ari.Top - par.Top),
                                         "left", ari.Left - par.Left,
                                         "position", "absolute",
-                                        "z-index", _instance.LiftedZIndex
+                                        "z-index", MiManager.GetManager(el).LiftedZIndex
                                     ));
                         break;
                     case "relative":

@@ -62,7 +62,7 @@ namespace jQueryApi {
             Window.SetTimeout(() => {
                 if (error != null) options.Error?.Invoke(xhr, "error", error);
                 else options.Success?.Invoke(options.DataType == "json" ? new JsonData(xhr.ResponseText) : xhr.ResponseText, "success", xhr);
-            }, 0);
+            }, 1);
         }
     }
 }

@@ -361,9 +361,9 @@ namespace jQueryApi {
                 case "position": return "static";
                 case "float": return "none";
                 case "display": return Blocks.Contains(e.LocalName) ? "block" : "inline";
-                case "z-index": return "auto";
+                case "z-index": case "top": case "left": case "right": case "bottom": case "width": case "height": return "auto";
             }
-            return name.StartsWith("margin") || name.StartsWith("padding") || name.StartsWith("border") ? "0px" : "auto";
+            return name.StartsWith("margin") || name.StartsWith("padding") || name.StartsWith("border") ? "0px" : "";
         }
 
         internal static List<KeyValuePair<string, string>> Styles(IElement e) {
@@ -397,9 +397,13 @@ namespace jQueryApi {
         public jQueryPosition GetOffset() {
             var e = El;
             if (e == null || e == Window.Doc.Body || e == Window.Doc.DocumentElement) return new jQueryPosition(0, 0);
-            var parent = OffsetParent().GetOffset();
+            var parent = OffsetParent();
+            var origin = parent.GetOffset();
             var pos = Position();
-            return new jQueryPosition(parent.Top + pos.Top + Px("margin-top"), parent.Left + pos.Left + Px("margin-left"));
+            bool flow = GetCSS("position") == "static";
+            return new jQueryPosition(
+                origin.Top + parent.Px("border-top-width") + (flow ? parent.Px("padding-top") : 0) + pos.Top + Px("margin-top"),
+                origin.Left + parent.Px("border-left-width") + (flow ? parent.Px("padding-left") : 0) + pos.Left + Px("margin-left"));
         }
 
         public jQueryObject Show() {

@@ -13,6 +13,10 @@ namespace Support.Classes {
         public static string PluginUrl = "/wp-content/plugins/weltetix/";
         public static string NsbPluginUrl = "/wp-content/plugins/weltetix/";
         public static string AppUrl = "/wp-content/plugins/weltetix/";
+
+        static Dirt() {
+            DomElement.Bind("BackOfficeDoneEv", e => BackOfficeReady = true);
+        }
     }
 
     public static class Inform {
