@@ -153,10 +153,8 @@ namespace Browser {
         }
 
         static void Leave(Element el) {
-            var at = Centre(el);
             var offset = jQuery.FromElement(el).GetOffset();
-            at.PageX = offset.Left - 30;
-            at.PageY = offset.Top - 30;
+            var at = new jQueryEvent { PageX = offset.Left - 30, PageY = offset.Top - 30, Which = 1 };
             int i = Hovered.IndexOf(el);
             foreach (var left in Hovered.Take(i + 1).ToList()) Fire(left, "mouseleave", Copy(at));
             Hovered.RemoveRange(0, i + 1);
