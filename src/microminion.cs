@@ -116,7 +116,7 @@ div.BelriniaPop.MicroMinion input[type=text] {
             var sl = el.GetAttribute("style");
             var to = el.Plugin<Jewl>().SelecTo(SelOpts);
 
-            el.Plugin<MinionPlugin>().MiUndoSv(e => el.Plugin<MinionPlugin>().UnMinionize());
+            el.Plugin<MinionPlugin>().MiUndoSv(e => { if (MiManager.GetManager(el) != null) el.Plugin<MinionPlugin>().UnMinionize(); });
 
             var ot = "";
             ot += "<b>tag: {0}</b> ".Fmt(el[0].TagName);
@@ -142,7 +142,7 @@ div.BelriniaPop.MicroMinion input[type=text] {
                     ot += "<b>src:</b> {0}<br>".Fmt(el.GetAttribute("src"));
                     break;
                 default:
-                    ot += "<b>content:</b> {0}<br>".Fmt(el.GetText().Substr(0, 60));
+                    ot += "<b>content:</b> {0}<br>".Fmt(jQuery.FromHtml("<div/>").Text(el.GetText().Substr(0, 60)).GetHtml());
                     break;
             }
             foreach (var kv in ImportantStyles) {
@@ -198,7 +198,8 @@ div.BelriniaPop.MicroMinion input[type=text] {
                 pop.Msg.Append(jQuery.FromHtml("<div/>").Html(ad));
             });
             jQuery.Select("#MxxPos", pop.Element).Click(e2 => {
-                MiManager.GetManager(el).CursorOff();
+                var mgr = MiManager.GetManager(el);
+                if (mgr != null) mgr.CursorOff();
                 var e = jQuery.FromElement(e2.Target);
                 switch (e.GetText()) {
                     case "absolute":
@@ -208,7 +209,7 @@ div.BelriniaPop.MicroMinion input[type=text] {
                                         "top", (ari.Top - par.Top),
                                         "left", ari.Left - par.Left,
                                         "position", "absolute",
-                                        "z-index", MiManager.GetManager(el).LiftedZIndex
+                                        "z-index", mgr != null ? mgr.LiftedZIndex : 1
                                     ));
                         break;
                     case "relative":
@@ -221,12 +222,13 @@ div.BelriniaPop.MicroMinion input[type=text] {
                         break;
                 }
                 pop.Close();
-                MiManager.GetManager(el).MakeDraggableMinion(el).CursorOn(el);
+                if (mgr != null) mgr.MakeDraggableMinion(el).CursorOn(el);
             });
             jQuery.Select("#MxxExpose", pop.Element).Click(
                 e => Script.Literal("console.dir({0}); window.mxx = {1}", el[0], el));
             jQuery.Select("#MxxReset", pop.Element).Click(
-                e => { MiManager.GetManager(el).DestroyDraggable(el);
+                e => { var mgr = MiManager.GetManager(el);
+                    if (mgr != null) mgr.DestroyDraggable(el);
                     el.Plugin<MinionPlugin>().MiUndo();
                     pop.Close();
                 });

@@ -255,6 +255,11 @@ namespace jQueryApi {
             return El?.InnerHtml;
         }
 
+        public jQueryObject Text(string text) {
+            foreach (var e in Els) e.TextContent = text;
+            return this;
+        }
+
         public string GetText() {
             return string.Concat(Items.Select(e => e.Node.TextContent));
         }

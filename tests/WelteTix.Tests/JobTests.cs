@@ -135,6 +135,12 @@ namespace WelteTix.Tests {
             output = Browse.Run("rightclick \"A plain paragraph [sic].\"\nclick #MxxMniz\ndump\n", "--storage", "BackOffice=true");
             Assert.Contains("tag: P | minionize | relative |", output);
             Assert.Matches("<p class=\"Minion Mi-\\d+-iM\" style=\"position: relative;\">A plain paragraph", output);
+
+            output = Browse.Run("js jQuery('#wpadminbar').Html('1 &lt; 2 &lt;b&gt;')\njs jQuery('body').Trigger('BackOfficeOnEv')\n"
+                + "rightclick #wpadminbar\nclick #MxxPos\nrightclick #wpadminbar\nclick #MxxReset\ndump #wpadminbar\n");
+            Assert.Contains("content: | 1 < 2 <b> | display", output);
+            Assert.Contains("expose | reset | [] | [div#wpadminbar] | [div#wpadminbar {top: 0px; left: 0px; position: relative;}]", output);
+            Assert.Contains("<div id=\"wpadminbar\" style=\"\" class=\"\">1 &lt; 2 &lt;b&gt;</div>", output);
         }
 
         [Fact]

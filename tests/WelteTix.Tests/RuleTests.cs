@@ -9,9 +9,9 @@ namespace WelteTix.Tests {
 
         [Fact]
         public void ShortcodeTagsBecomeCommentsAndBackUnlessThePageShowsThem() {
-            var output = Browse.Run("js " + Manager + ".WpTagsToComments('[gallery id=\"1\"] [sic] [caption]')\n"
+            var output = Browse.Run("js " + Manager + ".WpTagsToComments('[gallery id=\"1\"] [sic] [caption] [caption]')\n"
                 + "js WelteTix.WpContentManager.WpCommentsToTags('<!--[[a]]--> <!--[b]--> [c]')\n");
-            Assert.Contains("= <!--[[gallery id=\"1\"]]--> [sic] <!--[[caption]]-->", output);
+            Assert.Contains("= <!--[[gallery id=\"1\"]]--> [sic] <!--[[caption]]--> <!--[[caption]]-->\n", output);
             Assert.Contains("= [a] <!--[b]--> [c]", output);
         }
 

@@ -112,7 +112,7 @@ public class WpContentManager : MiManager {
 		var tagSXs = _rxTags.Exec(txt);
 		while (tagSXs != null) {
             // must not already have tag in original html
-            if (_pgSrc.IndexOf(tagSXs[1]) < 0) {
+            if (_pgSrc.IndexOf(tagSXs[1]) < 0 && ntxt.IndexOf("<!--[" + tagSXs[1] + "]-->") < 0) {
                 ntxt = ntxt.Replace(tagSXs[1], "<!--[" + tagSXs[1] + "]-->");
             }
 			tagSXs = _rxTags.Exec(txt);

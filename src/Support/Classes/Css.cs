@@ -52,7 +52,7 @@ namespace Support.Classes {
         }
 
         public static void Hider(bool on, double opacity) {
-            if (on) Cover("PnxHider", 99990).CSS(new Dictionary("background", "#000", "opacity", opacity)).AppendTo(Document.Body);
+            if (on) Cover("PnxHider", 800).CSS(new Dictionary("background", "#000", "opacity", opacity)).AppendTo(Document.Body);
             else jQuery.Select("div.PnxHider").Remove();
         }
 
