@@ -111,7 +111,7 @@ div.BelriniaPop.MicroMinion input[type=text] {
         }
 
         public static void ShowInfo(jQueryObject el, Pop pop) {
-            var styles = (Dictionary<string, string>)el.Plugin<Jewl>().GetStyles();
+            var styles = el.Plugin<Jewl>().GetStyles();
             var cl = el.GetAttribute("class");
             var sl = el.GetAttribute("style");
             var to = el.Plugin<Jewl>().SelecTo(SelOpts);

@@ -209,7 +209,7 @@ namespace WelteTix
                     return true;
 
                 int v = elem.GetOffset().Top + elem.GetOuterHeight();
-                h = (int)Math.Max(h, v);
+                h = Math.Max(h, v);
                 return true;
             });
             return h - el.GetOffset().Top - (Number.ParseInt(el.GetCSS("padding-top")) + Number.ParseInt(el.GetCSS("border-top")));
@@ -519,10 +519,10 @@ namespace WelteTix
             int h = now.GetOuterHeight();
 
             int t = now.Position().Top  // without padding
-                    + (int)Css.Pint(now, "margin-top");
+                    + Css.Pint(now, "margin-top");
 
             int l = now.Position().Left  // without padding
-                    + (int)Css.Pint(now, "margin-left");
+                    + Css.Pint(now, "margin-left");
 
             CursorFrame.CSS(new Dictionary(
                 "top", t - _dh,

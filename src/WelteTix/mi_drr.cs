@@ -40,8 +40,8 @@ namespace WelteTix {
         }
 
         protected override void MousemoveEv(jQueryEvent e) {
-            mt = (int)Math.Max((e.PageY - StOffsetY), 0);
-            mh = (int)Math.Max((e.PageX - StOffsetX) * _direction, 0);
+            mt = Math.Max((e.PageY - StOffsetY), 0);
+            mh = Math.Max((e.PageX - StOffsetX) * _direction, 0);
             element.CSS(_margin, mh + "px")
                    .CSS("margin-top", mt + "px");
             base.MousemoveEv(e);
