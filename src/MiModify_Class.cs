@@ -86,13 +86,11 @@ div.PnxPop.HtmlEdit #CkEdit {
         }
 
         public void CkEdit (jQueryObject el) {
-            Pop pop = null;
             Css.AddStyleOnce(typeof(MiModify).FullName, ClassCss);
             DomElement.WaitOn(
                 () => {
                     Pop.OkCancel(
                         po => {
-                            pop = po.Pop;
                             po.Classes = "HtmlEdit";
                             po.Msg = "<div id='CkEdit' class='EditDiv'></div>";
                             po.Fade = 0;

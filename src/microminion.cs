@@ -259,7 +259,7 @@ div.BelriniaPop.MicroMinion input[type=text] {
     [Mixin("jQuery.fn")]
     public static class PmExtensions {
         public static jQueryObject Microize() {
-            var pm = new MicroMinion(jQuery.Current);
+            new MicroMinion(jQuery.Current);
             return jQuery.Current;
         }
     }

@@ -123,8 +123,7 @@ public class WpContentManager : MiManager {
     /// Restores [serializedTag] from <!--[serializedTag]-->
     /// </summary>
 	public static string WpCommentsToTags(string txt) {
-        var ntxt = txt.ReplaceRegex((RegularExpression)Script.Literal(@"/<!--\[(\[.*?\])\]-->/g"), "$1");
-        return ntxt;
+        return txt.ReplaceRegex((RegularExpression)Script.Literal(@"/<!--\[(\[.*?\])\]-->/g"), "$1");
 	}
 
 	public static void WpReFormat(jQueryObject el) {
