@@ -120,7 +120,7 @@ div.BelriniaPop.MicroMinion input[type=text] {
 
             var ot = "";
             ot += "<b>tag: {0}</b> ".Fmt(el[0].TagName);
-            if (!(el.GetDataValue("IsMinion") is true))
+            if (!(el.GetDataValue(MinionPlugin.IsMinionKey) is true))
                 ot += "<button id='MxxMniz'>minionize</button> ";
             ot += "<button id='MxxPos'>{0}</button>".Fmt(StlChange(styles["position"]));
             ot += "<button id='MxxShow'>dict</button> ";
