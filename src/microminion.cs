@@ -204,10 +204,10 @@ div.BelriniaPop.MicroMinion input[type=text] {
                 switch (e.GetText()) {
                     case "absolute":
                         var par = el.OffsetParent().GetOffset();
-                        var ari = el.GetOffset();
+                        var pos = el.GetOffset();
                         el.CSS(new Dictionary(
-                                        "top", (ari.Top - par.Top),
-                                        "left", ari.Left - par.Left,
+                                        "top", (pos.Top - par.Top),
+                                        "left", pos.Left - par.Left,
                                         "position", "absolute",
                                         "z-index", mgr != null ? mgr.LiftedZIndex : 1
                                     ));

@@ -109,13 +109,13 @@ public class WpContentManager : MiManager {
         var ntxt = txt;
         _rxTags.LastIndex = 0;
 
-		var tagSXs = _rxTags.Exec(txt);
-		while (tagSXs != null) {
+		var tagMatch = _rxTags.Exec(txt);
+		while (tagMatch != null) {
             // must not already have tag in original html
-            if (_pgSrc.IndexOf(tagSXs[1]) < 0 && ntxt.IndexOf("<!--[" + tagSXs[1] + "]-->") < 0) {
-                ntxt = ntxt.Replace(tagSXs[1], "<!--[" + tagSXs[1] + "]-->");
+            if (_pgSrc.IndexOf(tagMatch[1]) < 0 && ntxt.IndexOf("<!--[" + tagMatch[1] + "]-->") < 0) {
+                ntxt = ntxt.Replace(tagMatch[1], "<!--[" + tagMatch[1] + "]-->");
             }
-			tagSXs = _rxTags.Exec(txt);
+			tagMatch = _rxTags.Exec(txt);
 		}
         return ntxt;
     }    
